@@ -389,7 +389,7 @@ namespace SMTPClient
 
         public void LogMessages(string logLevel, string sMessage)
         {
-            Console.WriteLine(DateTime.Now.ToString("dd:mm:yyyy hh.mm.ss.ffffff") + ":" + sMessage);
+            Console.WriteLine(DateTime.Now.ToString("dd:MM:yyyy hh.mm.ss.ffffff") + ":" + sMessage);
             switch (logLevel)
             {
                 case "FATAL":
