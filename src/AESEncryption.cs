@@ -9,7 +9,7 @@ namespace SMTPClient
     public class AESEncryption
     {
         public const int KEY_128BITS = 16;
-        public const String ENCRYPTION_FILE = @"\Encryption.txt";
+        public const String ENCRYPTION_FILE = "Encryption.txt";
         public const String DEFAULT_AES_KEY = "CHANGE_ME_KEY_16";
 
         public String GetCurrentDirectory()
@@ -44,7 +44,7 @@ namespace SMTPClient
         public byte[] GetAESKey()
         {
             byte[] keyDefault = new byte[KEY_128BITS];
-            String fileName = GetCurrentDirectory() + ENCRYPTION_FILE;
+            String fileName = Path.Combine(GetCurrentDirectory(), ENCRYPTION_FILE);
             int i;
             try
             {
