@@ -42,8 +42,9 @@ namespace SMTPClient.Tests
                 Assert.Contains(message.MessageParts, p => p.BodyData == "<b>Tank 3</b> is at 5%");
                 Assert.Contains(message.MessageParts, p => p.HeaderData.Contains("report.csv") && p.BodyData == "tank;level\n3;5\n");
             }
-            Assert.Equal(0, ServiceTests.ReadRecord(sFile, 6).iStatusFlag);
-            Assert.Equal("", ServiceTests.ReadRecord(sFile, 6).sParam_Third);
+            bool bReady = false;
+            EmailClassObjects.sEmailConfiguration record = SMTPEmailConfigObject.GetEmailConfigurationByIndex(sFile, 6, ref bReady);
+            Assert.Equal((0, ""), (record.iStatusFlag, record.sParam_Third));
             Assert.False(File.Exists(sAttachment));
         }
 
@@ -67,7 +68,8 @@ namespace SMTPClient.Tests
                 if (iExpectedSent > 0)
                     Assert.Equal("Tank level lowMissing attachment", server.ReceivedEmail[0].Subject);
             }
-            Assert.Equal(iExpectedFlag, ServiceTests.ReadRecord(sFile, 6).iStatusFlag);
+            bool bReady = false;
+            Assert.Equal(iExpectedFlag, SMTPEmailConfigObject.GetEmailConfigurationByIndex(sFile, 6, ref bReady).iStatusFlag);
         }
 
         [Fact]

@@ -46,15 +46,6 @@ namespace SMTPClient.Tests
             files.Close();
         }
 
-        internal static EmailClassObjects.sEmailConfiguration ReadRecord(string sFile, int iIndex)
-        {
-            FilesUtils files = new FilesUtils();
-            files.Open_WithoutCreate(sFile);
-            EmailClassObjects.sEmailConfiguration record = (EmailClassObjects.sEmailConfiguration)files.Read(iIndex, new EmailClassObjects.sEmailConfiguration(1));
-            files.Close();
-            return record;
-        }
-
         private static Process StartService(string sWorkingFolder)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "SMTPClient.dll"));
@@ -69,6 +60,7 @@ namespace SMTPClient.Tests
             string sFolder = Directory.CreateTempSubdirectory().FullName;
             string sFile = Path.Combine(sFolder, "Email", "EmailConfiguration.dat");
             string sLog = Path.Combine(AppContext.BaseDirectory, "SMTPClient.log");
+            bool bReady = false;
             File.Delete(sLog);
             Process service = StartService(sFolder);
             try
@@ -80,7 +72,7 @@ namespace SMTPClient.Tests
                 Assert.Matches(DateTime.Now.ToString("dd:MM:yyyy") + @" \d\d\.\d\d\.\d\d\.\d{6}:SMTP Not enabled", sOutput);
                 Assert.Equal(206 * 1534, new FileInfo(sFile).Length);
 
-                EmailClassObjects.sEmailConfiguration host = ReadRecord(sFile, 0);
+                EmailClassObjects.sEmailConfiguration host = SMTPEmailConfigObject.GetEmailConfigurationByIndex(sFile, 0, ref bReady);
                 Assert.Equal(("SE@MAILHOST.EXAMPLE", "0.0.0.0", "25", (short)0), (host.sParam_First, host.sParam_Second, host.sParam_Third, host.iStatusFlag));
 
                 Process second = StartService(sFolder);
@@ -93,7 +85,7 @@ namespace SMTPClient.Tests
                     WriteRecords(sFile, server.Configuration.Port, null);
                     Assert.True(WaitFor(() => server.ReceivedEmailCount == 1), sOutput);
                     Assert.Equal("Tank level low", server.ReceivedEmail[0].Subject);
-                    Assert.True(WaitFor(() => ReadRecord(sFile, 6).iStatusFlag == 0));
+                    Assert.True(WaitFor(() => SMTPEmailConfigObject.GetEmailConfigurationByIndex(sFile, 6, ref bReady).iStatusFlag == 0));
                 }
                 Assert.Contains("INFO  SMTPClient.Email - Email Send successfully !", File.ReadAllText(sLog));
             }
