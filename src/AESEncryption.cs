@@ -143,10 +143,12 @@ namespace SMTPClient
         public byte[] DecryptBytes(byte[] bMessage)
         {
             string receivedData = string.Empty;
-            byte[] message = TrimEnd(bMessage);
+            byte[] message = bMessage == null ? null : TrimEnd(bMessage);
 
             if (message == null || message.Length == 0)
                 return message;
+            // TrimEnd also takes the zero bytes that end the cipher text itself: give back whole blocks
+            Array.Resize(ref message, (message.Length + KEY_128BITS - 1) / KEY_128BITS * KEY_128BITS);
             MemoryStream mStream = new MemoryStream(message);
             Rijndael Algorithm = Rijndael.Create();
 

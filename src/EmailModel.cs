@@ -389,7 +389,7 @@ namespace SMTPClient
 
         public void LogMessages(string logLevel, string sMessage)
         {
-            Console.WriteLine(DateTime.Now.ToString("dd:MM:yyyy hh.mm.ss.ffffff") + ":" + sMessage);
+            Console.WriteLine(DateTime.Now.ToString("dd:MM:yyyy HH.mm.ss.ffffff") + ":" + sMessage);
             switch (logLevel)
             {
                 case "FATAL":
@@ -498,6 +498,8 @@ namespace SMTPClient
             }
             finally
             {
+                Message.Dispose();
+                Client.Dispose();
                 Message = null;
                 Cred = null;
                 Client = null;

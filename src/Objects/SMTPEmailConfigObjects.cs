@@ -363,7 +363,7 @@ namespace SMTPClient.Objects
                 for (int iEmailIndex = 0; iEmailIndex < iMax_Email_Index; iEmailIndex++)
                 {
                     sEmailConfigurationObj =
-                        (EmailClassObjects.sEmailConfiguration)objFilesUtils.Read(iEmailIndex, sEmailConfigurationObj, ref Status);
+                        (EmailClassObjects.sEmailConfiguration)objFilesUtils.Read(iEmailIndex, new EmailClassObjects.sEmailConfiguration(iEmailIndex), ref Status);
                     objEmailConfigration.Add(sEmailConfigurationObj);
                 }
             }
@@ -414,7 +414,7 @@ namespace SMTPClient.Objects
             if (objFilesUtils.Open(path))
             {
                 RspBuff =
-                    (byte[])objFilesUtils.ReadByByte(0, iOffset, iSize, ref Status);
+                    (byte[])objFilesUtils.ReadByByte(0, iOffset, iSize, ref Status) ?? RspBuff;
             }
             objFilesUtils.Close();
             return RspBuff;

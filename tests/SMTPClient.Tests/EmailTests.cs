@@ -86,18 +86,24 @@ namespace SMTPClient.Tests
                         File.WriteAllText(sFolder + "Encryption.txt", sKey + "\n");
                     AESEncryption aes = new AESEncryption();
                     aes.key = Encoding.ASCII.GetBytes(sKey);
+                    // a user whose encrypted form ends with a zero byte, like the field's zero fill
+                    string sUser = Enumerable.Range(0, 5000).Select(i => "user" + i).First(s => aes.EncryptBytes(Encoding.ASCII.GetBytes(s)).Last() == 0);
                     using (FileStream fs = new FileStream(sFile, FileMode.Open))
                     {
                         fs.Seek(767, SeekOrigin.Begin);
-                        fs.Write(aes.EncryptBytes(Encoding.ASCII.GetBytes("mailuser")));
+                        fs.Write(aes.EncryptBytes(Encoding.ASCII.GetBytes(sUser)));
                         fs.Seek(1022, SeekOrigin.Begin);
                         fs.Write(aes.EncryptBytes(Encoding.ASCII.GetBytes("s3cret")));
                     }
                     string sUsername = string.Empty;
                     string sPassword = string.Empty;
                     Assert.True(email.GetSMTPAuthorizationParameters(sFile, ref sUsername, ref sPassword));
-                    Assert.Equal(("mailuser", "s3cret"), (sUsername.Split('\0')[0], sPassword.Split('\0')[0]));
+                    Assert.Equal((sUser, "s3cret"), (sUsername.Split('\0')[0], sPassword.Split('\0')[0]));
                 }
+                File.WriteAllBytes(sFile, new byte[1000]);
+                string sShortUsername = string.Empty;
+                string sShortPassword = string.Empty;
+                Assert.False(email.GetSMTPAuthorizationParameters(sFile, ref sShortUsername, ref sShortPassword));
             }
             finally
             {
