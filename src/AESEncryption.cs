@@ -58,9 +58,9 @@ namespace SMTPClient
                     }
                     else
                     {
-                        String keyabc = textReader.ReadLine();
+                        String keyLine = textReader.ReadLine();
                         for (i = 0; i < KEY_128BITS; i++)
-                            keyDefault[i] = Convert.ToByte(keyabc[i]);
+                            keyDefault[i] = Convert.ToByte(keyLine[i]);
                     }
                     textReader.Close();
                 }

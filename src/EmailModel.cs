@@ -374,11 +374,11 @@ namespace SMTPClient
         private string CheckDomainMapper(Match match)
         {
             // IdnMapping class with default property values.
-            IdnMapping MIdMapping = new IdnMapping();
+            IdnMapping idnMapping = new IdnMapping();
             string domainName = match.Groups[2].Value;
             try
             {
-                domainName = MIdMapping.GetAscii(domainName);
+                domainName = idnMapping.GetAscii(domainName);
             }
             catch (ArgumentException)
             {

@@ -375,17 +375,17 @@ namespace SMTPClient.Objects
         /// Server file return the email configuration Information 
         /// </summary>
         /// <param name="path">Email configration path</param>
-        /// <param name="iMax_Email_Index">Index of the email configuration to read</param>
+        /// <param name="iEmailIndex">Index of the email configuration to read</param>
         /// <param name="Status">Status of email sending</param>
         /// <returns></returns>
-        public static EmailClassObjects.sEmailConfiguration GetEmailConfigurationByIndex(string path, int iMax_Email_Index, ref bool Status)
+        public static EmailClassObjects.sEmailConfiguration GetEmailConfigurationByIndex(string path, int iEmailIndex, ref bool Status)
         {
             FilesUtils objFilesUtils = new FilesUtils();
             EmailClassObjects.sEmailConfiguration sEmailConfigurationObj = new EmailClassObjects.sEmailConfiguration(0);
             if (objFilesUtils.Open(path))
             {
                 sEmailConfigurationObj =
-                        (EmailClassObjects.sEmailConfiguration)objFilesUtils.Read(iMax_Email_Index, sEmailConfigurationObj, ref Status);
+                        (EmailClassObjects.sEmailConfiguration)objFilesUtils.Read(iEmailIndex, sEmailConfigurationObj, ref Status);
             }
             objFilesUtils.Close();
             return sEmailConfigurationObj;
