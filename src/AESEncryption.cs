@@ -142,7 +142,6 @@ namespace SMTPClient
         /// <returns>decrypted byte array</returns>
         public byte[] DecryptBytes(byte[] bMessage)
         {
-            string receivedData = string.Empty;
             byte[] message = bMessage == null ? null : TrimEnd(bMessage);
 
             if (message == null || message.Length == 0)
@@ -166,7 +165,6 @@ namespace SMTPClient
                 {                    
                     cStream.Write(message, 0, message.Length);
                     cStream.FlushFinalBlock();
-                    string strDisp = Encoding.UTF8.GetString(mStream.ToArray());
                     cStream.Close();
                 }
             }

@@ -54,8 +54,7 @@ namespace SMTPClient
                     watcher.EnableRaisingEvents = true;
                     while (true)
                     {
-                        bool bWait = false;
-                        bWait = workToDo.WaitOne();
+                        bool bWait = workToDo.WaitOne();
                         if (bWait)
                         {
                             workToDo.Reset();
@@ -206,9 +205,6 @@ namespace SMTPClient
             try
             {
                 List<EmailClassObjects.sEmailConfiguration> EmailConfigurationFileInformation =
-                    new List<EmailClassObjects.sEmailConfiguration>();
-
-                EmailConfigurationFileInformation =
                     GetEmailConfiguration(EmailConfigurationFile, iMax_Email_Index, ref bSucessData);
                 if (EmailConfigurationFileInformation.Count < 1)
                 {
@@ -216,8 +212,7 @@ namespace SMTPClient
                     return;
                 }
 
-                int iEmailIndex = iMax_EmailServer + iMax_Email_Group;
-                for (iEmailIndex = iMax_EmailServer + iMax_Email_Group; iEmailIndex < iMax_Email_Index; iEmailIndex++)
+                for (int iEmailIndex = iMax_EmailServer + iMax_Email_Group; iEmailIndex < iMax_Email_Index; iEmailIndex++)
                 {
                     EmailClassObjects.sEmailConfiguration Email_Host_Configuration =
                         GetEmailConfigurationByIndex(EmailConfigurationFile, 0, ref bSucessData);
@@ -462,13 +457,10 @@ namespace SMTPClient
                 Client.Timeout = Timeout;
                 try
                 {
-                    using (MailMessage mail = new MailMessage())
+                    Client.Send(Message);
+                    foreach (Attachment attach in Message.Attachments)
                     {
-                        Client.Send(Message);
-                        foreach (Attachment attach in Message.Attachments)
-                        {
-                            attach.Dispose();
-                        }
+                        attach.Dispose();
                     }
                     bStatus = true;
                 }
@@ -494,7 +486,7 @@ namespace SMTPClient
             }
             catch (Exception ex)
             {
-                LogMessages("ERROR","Exception caught in RetryIfBusy(): {0}" + ex.Message.ToString());
+                LogMessages("ERROR","Exception caught in RetryIfBusy(): {0}" + ex.Message);
             }
             finally
             {

@@ -414,7 +414,7 @@ namespace SMTPClient.Objects
             if (objFilesUtils.Open(path))
             {
                 RspBuff =
-                    (byte[])objFilesUtils.ReadByByte(0, iOffset, iSize, ref Status) ?? RspBuff;
+                    objFilesUtils.ReadByByte(0, iOffset, iSize, ref Status) ?? RspBuff;
             }
             objFilesUtils.Close();
             return RspBuff;
