@@ -72,7 +72,7 @@ namespace SMTPClient
             Console.WriteLine($"File: {e.FullPath} {e.ChangeType}");
             FileInfo fi = new FileInfo(e.FullPath);
             Console.WriteLine(fi.Name);
-            if (fi.Name.Equals("EmailConfiguration.dat"))
+            if (fi.Name.Equals(EmailConfigurationFilesName))
             {
                 email.ReadEmailInformation();
             }

@@ -400,7 +400,7 @@ namespace SMTPClient.Objects
             int iOffset = 767;
             sUsername = System.Text.Encoding.ASCII.GetString(objAESEncryption.DecryptBytes(
                 GetEmailConfiguration(path, iSize, iOffset, ref Status)));
-            iOffset = 767 + iSize;
+            iOffset = iOffset + iSize;
             sPassword = System.Text.Encoding.ASCII.GetString(objAESEncryption.DecryptBytes(
                 GetEmailConfiguration(path, iSize, iOffset, ref Status)));
 
